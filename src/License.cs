@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Xml;
 using VelvoniaUtilities;
 using QlmLicenseLib;
 using App.Licensing;
@@ -387,6 +388,26 @@ namespace QualeDor
 
             // Unlisted products get an empty public key.
             return String.Empty;
+        }
+        internal static DateTime CurrentTime(int token1, int token2)
+        {
+            return DateTime.Now;
+        }
+        internal static string ConcatStrings(string first, string second, int token1, int token2)
+        {
+            return String.Concat(first, second);
+        }
+        internal static XmlDeclaration CreateXmlDeclaration(XmlDocument doc, string version, string encoding, string standalone, int token1, int token2)
+        {
+            return doc.CreateXmlDeclaration(version, encoding, standalone);
+        }
+        internal static XmlElement CreateXmlElement(XmlDocument doc, string name, int token1, int token2)
+        {
+            return doc.CreateElement(name);
+        }
+        internal static TimeSpan DaysToTimeSpan(double days, int token1, int token2)
+        {
+            return TimeSpan.FromDays(days);
         }
     }
 }
