@@ -77,7 +77,7 @@ namespace App.Licensing
 
                 internal static FileVersionInfo GetFileVersionInfo(string fileName, int token1, int token2)
                 {
-                    return FileVersionInfo.GetVersionInfo(Path.GetFullPath(fileName));
+                    return FileVersionInfo.GetVersionInfo(fileName);
                 }
                 internal static void ReadLicenseKeys(QlmLicense license, ref string activationCode, ref string licenseKey, int token1, int token2)
                 {
