@@ -163,7 +163,7 @@ namespace QualeDor.Tests
         private void StoreKeys(string activationCode, string licenseKey)
         {
             QlmLicense engine = new QlmLicense();
-            engine.DefineProduct((int)Product, license.AppName, 3, 1, String.Empty, String.Empty);
+            engine.DefineProduct((int)Product, license.AppName, license.MajorVersion, license.MinorVersion, String.Empty, String.Empty);
             engine.StoreKeys(activationCode, licenseKey);
         }
 
